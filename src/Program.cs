@@ -489,10 +489,9 @@ namespace SyncXBMC
 
                                     foreach (var ep in series.Episodes)
                                     {
-                                        // The cleaned file name is used as a regex pattern against
-                                        // each episode title, so characters such as '(' or '+' in
-                                        // it change the meaning of the match.
-                                        if (System.Text.RegularExpressions.Regex.IsMatch(ep.EpisodeName, filename, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                                        // The cleaned file name is matched as text anywhere in
+                                        // each episode title, ignoring case.
+                                        if (System.Text.RegularExpressions.Regex.IsMatch(ep.EpisodeName, System.Text.RegularExpressions.Regex.Escape(filename), System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                                         {
                                             filename = "S" + ep.SeasonNumber.ToString("00") + "E" + ep.EpisodeNumber.ToString("00") + " " + ValidateFileName(ep.EpisodeName);
                                             found = true;
