@@ -43,7 +43,7 @@ namespace SyncXBMC.Tests
 
         public static void Run(string a_Dir, Config a_Cfg, string a_Devices = "")
         {
-            Touch(a_Dir, "cache/showone.xml");
+            Directory.CreateDirectory(Path.Combine(a_Dir, "cache"));
             File.WriteAllText(Path.Combine(a_Dir, "cache/showone.xml"), SERIES);
             using (var fs = File.Create(Path.Combine(a_Dir, "Config.json")))
             {

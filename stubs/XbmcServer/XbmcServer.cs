@@ -56,7 +56,8 @@ namespace XbmcServer
                     JsonArray sources = new JsonArray();
                     foreach (var source in a_Sources)
                     {
-                        sources.Add(new JsonObject(Pair("file", source.TrimEnd('/') + "/"), Pair("label", Path.GetFileName(source.TrimEnd('/')))));
+                        string folder = source.TrimEnd('/');
+                        sources.Add(new JsonObject(Pair("file", folder + "/"), Pair("label", Path.GetFileName(folder))));
                     }
                     answer.Add("result", new JsonObject(Pair("sources", sources)));
                     break;
