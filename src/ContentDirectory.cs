@@ -47,16 +47,18 @@ namespace SyncXBMC
 
             public Folder FindFolder(string a_Path)
             {
-                // Throws if m_Folders is null, which happens for a folder that was never browsed.
+                // A folder that was never browsed has no subfolders to search.
+                if (m_Folders == null)
+                    return null;
+
                 foreach (Folder folder in m_Folders)
                 {
                     if (a_Path.Equals(folder.m_Path))
                         return folder;
 
-                    // Prefix matching relies on child paths being built as parent path plus "/"
-                    // plus title; a sibling whose path is a prefix of another can send the search
-                    // down the wrong branch.
-                    if (a_Path.StartsWith(folder.m_Path))
+                    // Child paths are built as parent path plus "/" plus title, so the "/" keeps
+                    // a sibling whose path is a text prefix of another out of the search.
+                    if (a_Path.StartsWith(folder.m_Path + "/"))
                         return folder.FindFolder(a_Path);
                 }
 

@@ -333,7 +333,17 @@ namespace SyncXBMC
                                 foreach (var s_result in sid)
                                 {
                                     if (!m_SeriesInfo.ContainsKey(s_result.Id))
-                                        m_SeriesInfo[s_result.Id] = m_TVDB.GetFullSeries(s_result.Id, TvdbLanguage.DefaultLanguage, false);
+                                    {
+                                        try
+                                        {
+                                            m_SeriesInfo[s_result.Id] = m_TVDB.GetFullSeries(s_result.Id, TvdbLanguage.DefaultLanguage, false);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            LogError("GetFullSeries() exception: {0}", ex.ToString());
+                                            continue;
+                                        }
+                                    }
 
                                     var series = m_SeriesInfo[s_result.Id];
 

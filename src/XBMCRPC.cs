@@ -44,16 +44,19 @@ namespace SyncXBMC
             }
 
             /// <summary>
-            /// Descends into the first child whose path is a prefix of a_Path, without trying
-            /// siblings, and returns null if nothing matches at that level.
+            /// Descends into the child whose path plus '/' starts a_Path, and returns null if
+            /// nothing matches at that level or its subfolders were never fetched.
             /// </summary>
             public Folder FindFolder(string a_Path)
             {
+                if (m_Folders == null)
+                    return null;
+
                 foreach (var f in m_Folders)
                 {
                     if (a_Path.Equals(f.m_Path))
                         return f;
-                    else if (a_Path.StartsWith(f.m_Path))
+                    else if (a_Path.StartsWith(f.m_Path + '/'))
                         return f.FindFolder(a_Path);
                 }
                 return null;
@@ -213,9 +216,6 @@ namespace SyncXBMC
             // Each request gets the next id, starting at 1, whether or not it is retried.
             request.Add("id", m_nNextRequestID++);
 
-            // The same content object is posted on every attempt.
-            HttpContent content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
-
             // Only exceptions wait m_nRetryTime before retrying; a non-success status is retried
             // at once. After 5 failed attempts the call throws, so it waits at most 25 seconds in
             // total.
@@ -223,11 +223,15 @@ namespace SyncXBMC
             {
                 try
                 {
-                    HttpResponseMessage msg = m_Client.PostAsync(BaseURL, content).Result;
-                    if (msg.IsSuccessStatusCode)
+                    // Each attempt posts new content, as HttpClient disposes it after sending.
+                    HttpContent content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
+                    using (HttpResponseMessage msg = m_Client.PostAsync(BaseURL, content).Result)
                     {
-                        string response = msg.Content.ReadAsStringAsync().Result;
-                        return response;
+                        if (msg.IsSuccessStatusCode)
+                        {
+                            string response = msg.Content.ReadAsStringAsync().Result;
+                            return response;
+                        }
                     }
                 }
                 catch(Exception e)

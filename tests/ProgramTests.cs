@@ -102,7 +102,10 @@ namespace SyncXBMC.Tests
         public void RecordingsAreSorted()
         {
             string dir = NewFolder();
-            Touch(dir, "Rec/Show One - S01E01.ts", "Rec/A Movie.ts", "Rec/Nobody Knows - S01E01.ts");
+            Touch(dir, "Rec/Show One - S01E01.ts", "Rec/A Movie.ts", "Rec/Nobody Knows - S01E01.ts", "Rec/Broken Show - S01E01.ts");
+            // The database fails to send this series' episodes; the run goes on without it.
+            Directory.CreateDirectory(dir + "/cache");
+            File.WriteAllText(dir + "/cache/broken.xml", "<Series id=\"200\" name=\"Broken Show\"><Episode season=\"1\" number=\"\" name=\"\"/></Series>");
 
             Config cfg = NewConfig(dir);
             cfg.m_Recordings = new RecordingSource[]
@@ -113,7 +116,8 @@ namespace SyncXBMC.Tests
 
             Assert.True(File.Exists(dir + "/Recorded/Series/Show One/S01E01 The Pilot.ts"));
             Assert.True(File.Exists(dir + "/Recorded/Movies/A Movie.ts"));
-            Assert.Equal(new string[] { dir + "/Rec/Nobody Knows - S01E01.ts" }, Directory.GetFiles(dir + "/Rec"));
+            Assert.Equal(new string[] { dir + "/Rec/Broken Show - S01E01.ts", dir + "/Rec/Nobody Knows - S01E01.ts" }, Directory.GetFiles(dir + "/Rec").OrderBy(f => f, StringComparer.Ordinal));
+            Assert.Contains("GetFullSeries() exception", File.ReadAllText(dir + "/Errors.log"));
         }
 
         [Fact]

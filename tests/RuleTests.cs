@@ -32,7 +32,7 @@ namespace SyncXBMC.Tests
         public void ContentDirectoryFilterAppliesOneLevelEach()
         {
             string devices = ProgramTests.NewFolder();
-            ProgramTests.Touch(devices + "/Server1", "TV/Show One/Season 1/One.mkv", "TV/Other/Two.mkv", "TV Extra.mkv", "Films/Three.mkv");
+            ProgramTests.Touch(devices + "/Server1", "TV/Show One/Season 1/One.mkv", "TV/Other/Two.mkv", "TV Extra.mkv", "TV Shows/Four.mkv", "Films/Three.mkv");
             Environment.SetEnvironmentVariable("UPNP_DEVICES", devices);
 
             ContentDirectory cd = new ContentDirectory();
@@ -41,6 +41,11 @@ namespace SyncXBMC.Tests
 
             Assert.Equal(new string[] { "/TV Extra", "/TV/Show One/Season 1/One" }, files.Select(f => f.m_Path).ToArray());
             Assert.Equal("upnp://" + cd.UDN + "/0$TV$Show One$Season 1$One.mkv", files[1].m_URL);
+
+            // "/TV" is listed before "/TV Shows" and its subfolders were not browsed.
+            var top = cd.GetFiles(null, "", "", false);
+            Assert.Equal("/TV Shows", top.FindFolder("/TV Shows").m_Path);
+            Assert.Null(top.FindFolder("/TV/Other"));
         }
     }
 }

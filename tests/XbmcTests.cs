@@ -19,7 +19,7 @@ namespace SyncXBMC.Tests
         public XbmcPlayer()
         {
             Source = ProgramTests.NewFolder() + "/Videos";
-            ProgramTests.Touch(Source, "TV/Show One/One.mkv", "TV/Other/Two.mkv", "Films/Three.mkv");
+            ProgramTests.Touch(Source, "TV/Show One/One.mkv", "TV/Other/Two.mkv", "TV Extra/Four.mkv", "Films/Three.mkv");
 
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
@@ -89,6 +89,11 @@ namespace SyncXBMC.Tests
             var file = folder.GetFiles(true).Single();
             Assert.Equal("Videos/TV/Show One/One.mkv", file.m_Path);
             Assert.Equal(m_Player.Source + "/TV/Show One/One.mkv", file.m_URL);
+
+            // "Videos/TV" is listed before "Videos/TV Extra" and its subfolders were not fetched.
+            var top = rpc.GetFiles(sources[0].m_URL, sources[0].m_Label, "");
+            Assert.Equal("Videos/TV Extra", top.FindFolder("Videos/TV Extra").m_Path);
+            Assert.Null(top.FindFolder("Videos/TV/Other"));
 
             rpc.CleanLibrary();
             m_Player.WaitFor("VideoLibrary.Clean");

@@ -52,7 +52,7 @@ namespace TvdbLib
     {
         private XmlCacheProvider m_Cache;
         private Dictionary<int, string> m_Names = new Dictionary<int, string>();
-        private Dictionary<int, TvdbSeries> m_Series = new Dictionary<int, TvdbSeries>();
+        private Dictionary<int, XmlElement> m_Series = new Dictionary<int, XmlElement>();
 
         // The API key is not checked.
         public TvdbHandler(XmlCacheProvider a_Cache, string a_ApiKey)
@@ -61,7 +61,8 @@ namespace TvdbLib
         }
 
         /// <summary>
-        /// Loads every series file in the cache folder, in file name order.
+        /// Loads every series file in the cache folder, in file name order. Episodes are read
+        /// by GetFullSeries, as the database sends them only then.
         /// </summary>
         public void InitCache()
         {
@@ -76,19 +77,8 @@ namespace TvdbLib
                     continue;
 
                 int id = int.Parse(root.GetAttribute("id"));
-                TvdbSeries series = new TvdbSeries() { Episodes = new List<TvdbEpisode>() };
-                foreach (XmlElement ep in root.GetElementsByTagName("Episode"))
-                {
-                    series.Episodes.Add(new TvdbEpisode()
-                    {
-                        SeasonNumber = int.Parse(ep.GetAttribute("season")),
-                        EpisodeNumber = int.Parse(ep.GetAttribute("number")),
-                        EpisodeName = ep.GetAttribute("name")
-                    });
-                }
-
                 m_Names[id] = root.GetAttribute("name");
-                m_Series[id] = series;
+                m_Series[id] = root;
             }
         }
 
@@ -109,9 +99,20 @@ namespace TvdbLib
 
         public TvdbSeries GetFullSeries(int a_Id, TvdbLanguage a_Language, bool a_bLoadBanners)
         {
-            TvdbSeries series;
-            if (!m_Series.TryGetValue(a_Id, out series))
+            XmlElement root;
+            if (!m_Series.TryGetValue(a_Id, out root))
                 throw new Exception("Series " + a_Id + " is not in the cache.");
+
+            TvdbSeries series = new TvdbSeries() { Episodes = new List<TvdbEpisode>() };
+            foreach (XmlElement ep in root.GetElementsByTagName("Episode"))
+            {
+                series.Episodes.Add(new TvdbEpisode()
+                {
+                    SeasonNumber = int.Parse(ep.GetAttribute("season")),
+                    EpisodeNumber = int.Parse(ep.GetAttribute("number")),
+                    EpisodeName = ep.GetAttribute("name")
+                });
+            }
 
             return series;
         }
