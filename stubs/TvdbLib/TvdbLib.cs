@@ -51,7 +51,6 @@ namespace TvdbLib
     public class TvdbHandler
     {
         private XmlCacheProvider m_Cache;
-        private Dictionary<int, string> m_Names = new Dictionary<int, string>();
         private Dictionary<int, XmlElement> m_Series = new Dictionary<int, XmlElement>();
 
         // The API key is not checked.
@@ -77,7 +76,6 @@ namespace TvdbLib
                     continue;
 
                 int id = int.Parse(root.GetAttribute("id"));
-                m_Names[id] = root.GetAttribute("name");
                 m_Series[id] = root;
             }
         }
@@ -88,10 +86,10 @@ namespace TvdbLib
         public List<TvdbSearchResult> SearchSeries(string a_Name)
         {
             List<TvdbSearchResult> results = new List<TvdbSearchResult>();
-            foreach (var name in m_Names)
+            foreach (var series in m_Series)
             {
-                if (name.Value.IndexOf(a_Name, StringComparison.OrdinalIgnoreCase) >= 0)
-                    results.Add(new TvdbSearchResult() { Id = name.Key });
+                if (series.Value.GetAttribute("name").IndexOf(a_Name, StringComparison.OrdinalIgnoreCase) >= 0)
+                    results.Add(new TvdbSearchResult() { Id = series.Key });
             }
 
             return results;
