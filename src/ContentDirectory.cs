@@ -140,12 +140,12 @@ namespace SyncXBMC
             }
 
             // The filter is split at the first slash: the part before it applies to this level,
-            // the part after it to every deeper level. For example "Movies/.*" matches top entries
-            // against "Movies" and children against ".*"; with no slash, children get an empty
-            // filter and everything passes.
+            // the part after it is handed to the children, which split it the same way. For example
+            // "Movies/.*" matches top entries against "Movies" and children against ".*"; with no
+            // slash, children get an empty filter and everything passes.
             int iSlash = a_Filter.IndexOf('/');
-            string sMovieFilter = iSlash >= 0 ? a_Filter.Substring(0, iSlash) : a_Filter;
-            string sSeriesFilter = iSlash >= 0 ? a_Filter.Substring(iSlash + 1) : "";
+            string sLevelFilter = iSlash >= 0 ? a_Filter.Substring(0, iSlash) : a_Filter;
+            string sChildFilter = iSlash >= 0 ? a_Filter.Substring(iSlash + 1) : "";
 
             // Object ID "0" is the root container, used when no URL is given.
             string sObjectID = "0";
@@ -186,7 +186,7 @@ namespace SyncXBMC
                     // in m_Path.
                     title = title.Replace('/', '_');
 
-                    if ((string.IsNullOrEmpty(sMovieFilter) || System.Text.RegularExpressions.Regex.IsMatch(title, sMovieFilter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)) &&
+                    if ((string.IsNullOrEmpty(sLevelFilter) || System.Text.RegularExpressions.Regex.IsMatch(title, sLevelFilter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)) &&
                         !IsIgnored(title))
                     {
                         Folders.Add(new Folder() { m_Path = a_Path + "/" + title, m_URL = url });
@@ -200,7 +200,7 @@ namespace SyncXBMC
                     string title = element["dc:title"].InnerText;
                     title = title.Replace('/', '_');
 
-                    if ((string.IsNullOrEmpty(sMovieFilter) || System.Text.RegularExpressions.Regex.IsMatch(title, sMovieFilter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)) &&
+                    if ((string.IsNullOrEmpty(sLevelFilter) || System.Text.RegularExpressions.Regex.IsMatch(title, sLevelFilter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)) &&
                         !IsIgnored(title))
                     {
                         Files.Add(new File() { m_Path = a_Path + "/" + title, m_URL = url, m_Type = element["upnp:class"].InnerText });
@@ -212,12 +212,9 @@ namespace SyncXBMC
             a_Folder.m_Folders = Folders.ToArray();
             if (a_bRecursive && a_Folder.m_Folders != null && a_Folder.m_Folders.Length > 0)
             {
-                foreach (ContentDirectory.Folder child in a_Folder.m_Folders)
+                foreach (Folder child in a_Folder.m_Folders)
                 {
-                    // Children reuse the series half as their whole filter, so from the second
-                    // level down the text after a slash in it is ignored and the remaining child
-                    // filter is empty.
-                    GetFiles(child.m_URL, child.m_Path, sSeriesFilter, true, child);
+                    GetFiles(child.m_URL, child.m_Path, sChildFilter, true, child);
                 }
             }
 
