@@ -96,8 +96,7 @@ namespace SyncXBMC
 
         private string GetLogPrefix()
         {
-            DateTime dt = DateTime.Now;
-            return dt.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + ": ";
+            return DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + ": ";
         }
 
         private void LogInfo(string a_Format, params object[] a_args)
@@ -320,9 +319,9 @@ namespace SyncXBMC
                                 }
                             }
 
-                            var sid = m_SeriesMap[seriesname];
+                            var searchResults = m_SeriesMap[seriesname];
 
-                            if (sid != null && sid.Count > 0)
+                            if (searchResults != null && searchResults.Count > 0)
                             {
                                 // Substring(1) drops the leading S or E letter before parsing. For
                                 // example, "S03" gives 3.
@@ -330,7 +329,7 @@ namespace SyncXBMC
                                 int e = int.Parse(System.Text.RegularExpressions.Regex.Match(bare_eps, @"E\d+", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Value.Substring(1));
 
                                 bool found = false;
-                                foreach (var s_result in sid)
+                                foreach (var s_result in searchResults)
                                 {
                                     if (!m_SeriesInfo.ContainsKey(s_result.Id))
                                     {
@@ -376,7 +375,7 @@ namespace SyncXBMC
                                         // swallows it, so the recording stays in the source folder
                                         // and is tried again on the next run.
                                         File.Move(f, newpath);
-                                        LogInfo("Moved {0} -> {1}", f, newpath); ;
+                                        LogInfo("Moved {0} -> {1}", f, newpath);
                                     }
                                     catch { }
                                 }
@@ -471,16 +470,16 @@ namespace SyncXBMC
                                 }
                             }
 
-                            var sid = m_SeriesMap[seriesname];
+                            var searchResults = m_SeriesMap[seriesname];
 
-                            if (sid == null || sid.Count == 0)
+                            if (searchResults == null || searchResults.Count == 0)
                                 continue;
 
                             if (!System.Text.RegularExpressions.Regex.IsMatch(filename, @"S\d+E\d+", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                             {
                                 bool found = false;
 
-                                foreach (var s_result in sid)
+                                foreach (var s_result in searchResults)
                                 {
                                     if (!m_SeriesInfo.ContainsKey(s_result.Id))
                                     {
@@ -520,7 +519,7 @@ namespace SyncXBMC
 
                                 bool found = false;
 
-                                foreach (var s_result in sid)
+                                foreach (var s_result in searchResults)
                                 {
                                     if (!m_SeriesInfo.ContainsKey(s_result.Id))
                                     {

@@ -229,8 +229,7 @@ namespace SyncXBMC
                     {
                         if (msg.IsSuccessStatusCode)
                         {
-                            string response = msg.Content.ReadAsStringAsync().Result;
-                            return response;
+                            return msg.Content.ReadAsStringAsync().Result;
                         }
                     }
                 }
